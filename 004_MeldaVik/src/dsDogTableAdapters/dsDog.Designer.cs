@@ -1,0 +1,7 @@
+namespace MeldaVik.dsDogTableAdapters {
+    public class dsDog {
+        public dsDog() {
+        }
+    }
+}
+#pragma warning restore 1591
