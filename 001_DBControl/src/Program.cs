@@ -15,7 +15,11 @@ namespace DBControl
             Application.SetCompatibleTextRenderingDefault(false);
             // Blocks in the form's message loop; the process ends only when this form really
             // closes.
-            Application.Run(new frmDBAdmin());
+            frmDBAdmin lfrmDBAdmin = new frmDBAdmin();
+            // 窗体加载时即隐藏到托盘并去掉任务栏按钮；先设好该值，避免 Mono 在加载过程中因改变
+            // ShowInTaskbar 重建窗口句柄而卡住（Windows 上效果相同）。
+            lfrmDBAdmin.ShowInTaskbar = false;
+            Application.Run(lfrmDBAdmin);
         }
     }
 }

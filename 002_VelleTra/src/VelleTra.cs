@@ -78,7 +78,7 @@ namespace VelleTra
 
 
 
-                DogServer dcServer = DogClient.GetDogServer();
+                IDogServer dcServer = DogClient.GetDogServer();
                 vsLogon = dcServer.Logon(dsInfo, vsRand);
                 vsLogon = vsLogon + GenSn(dsInfo.RegInfo[0].RegValue, vsRand);
             }
@@ -106,7 +106,7 @@ namespace VelleTra
             try
             {
 
-                DogServer dcServer = DogClient.GetDogServer();
+                IDogServer dcServer = DogClient.GetDogServer();
                 dsServer ds = new dsServer();
                 ds.Merge(dcClient.PraseRegInfo(vsRegInfo));
                 vsVerify = dcServer.Verify(ds, vsLogSn, vsRand); 
@@ -130,7 +130,7 @@ namespace VelleTra
             try
             {
 
-                DogServer dcServer = DogClient.GetDogServer();
+                IDogServer dcServer = DogClient.GetDogServer();
                 vsResult = dcServer.VisitServer(vsLogSn); 
 
             }
@@ -150,7 +150,7 @@ namespace VelleTra
             string vsLogout = "";
             try
             {
-                DogServer dcServer = DogClient.GetDogServer();
+                IDogServer dcServer = DogClient.GetDogServer();
                 vsLogout = dcServer.Logout(vsLogSn);
 
             }
@@ -246,8 +246,8 @@ namespace VelleTra
              WriteTestFile("转换04:\n\r"+vsSn);
 
           
-            dsClient.PraseInfoDataTable ptInfo = new dsClient.PraseInfoDataTable();
-            dsClient.PraseInfoRow prInfo = ptInfo.NewPraseInfoRow();
+            dsServer.PraseInfoDataTable ptInfo = new dsServer.PraseInfoDataTable();
+            dsServer.PraseInfoRow prInfo = ptInfo.NewPraseInfoRow();
             prInfo.KeyName = "验证码F";
 
             prInfo.KeyValue = vsSn;

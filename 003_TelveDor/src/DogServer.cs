@@ -785,6 +785,7 @@ namespace TelveDor
 
             DateTime ldtLastCheck = DateTime.Now.AddMinutes(-20);
             bool lbChecked = false;
+            bool lbQdbzc = false;
             idsServer.RegInfo.DefaultView.RowFilter = " RegId = '" + FilterValue(vRegInfo.RegInfo[0].RegId) + "' ";
             if (idsServer.RegInfo.DefaultView.Count >= 1)
                 ldtLastCheck = DateTime.Parse(idsServer.RegInfo.DefaultView[0]["LastCheck"].ToString());
@@ -795,7 +796,7 @@ namespace TelveDor
             }
             else
             {
-                lsReturn = ((ISoftDog)ldob).ReadRegInfo(liSeriNo, liProdNo, ldsDog);
+                lsReturn = ((ISoftDog)ldob).ReadRegInfo(liSeriNo, liProdNo, ldsDog, ref lbQdbzc);
                 lbChecked = true;
             }
 

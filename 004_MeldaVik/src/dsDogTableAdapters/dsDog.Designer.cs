@@ -1,7 +1,0 @@
-namespace MeldaVik.dsDogTableAdapters {
-    public class dsDog {
-        public dsDog() {
-        }
-    }
-}
-#pragma warning restore 1591
