@@ -10,6 +10,7 @@ namespace System.Management
     using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Net;
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
     using System.Text.RegularExpressions;
@@ -148,15 +149,15 @@ namespace System.Management
                 case "win32_networkadapterconfiguration":
                     foreach (NetworkInterface lni in NetworkInterface.GetAllNetworkInterfaces())
                     {
-                        string[] lsAddress = lni.GetIPProperties().UnicastAddresses
-                            .Select(a => a.Address)
+                        IPAddress[] liaAddress = lni.GetIPProperties().UnicastAddresses.Select(a => a.Address).ToArray();
+                        string[] lsAddress = liaAddress
                             .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
                             .Select(a => a.ToString()).ToArray();
                         byte[] lbMac = lni.GetPhysicalAddress().GetAddressBytes();
                         lmoc.iObjects.Add(new ManagementObject()
                             .Set("IPEnabled", lni.OperationalStatus == OperationalStatus.Up
                                 && lni.NetworkInterfaceType != NetworkInterfaceType.Loopback
-                                && lni.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork))
+                                && liaAddress.Any(a => a.AddressFamily == AddressFamily.InterNetwork))
                             .Set("IpAddress", lsAddress)
                             .Set("MacAddress", lbMac.Length == 0 ? null : string.Join(":", lbMac.Select(b => b.ToString("X2")))));
                     }
