@@ -31,7 +31,7 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(lsBase, "regedit") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("ComputerName", Environment.MachineName);
             Environment.CurrentDirectory = isInstance;
-            iForm = new frmDBAdmin();
+            iForm = new frmDBAdminLoadOnce();
             iForm.ShowInTaskbar = false;
             iForm.Show();
         }
@@ -41,10 +41,10 @@ namespace Security.Tests
             return (T)typeof(frmDBAdmin).GetField(vsName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(iForm);
         }
 
-        private void Click(string vsName)
+        private void Click(string vsName, string vsEvent = "OnClick")
         {
             object lo = typeof(frmDBAdmin).GetField(vsName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(iForm);
-            lo.GetType().GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(EventArgs) }, null)
+            lo.GetType().GetMethod(vsEvent, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(EventArgs) }, null)
                 .Invoke(lo, new object[] { EventArgs.Empty });
         }
 
@@ -121,6 +121,22 @@ namespace Security.Tests
 
             Assert.False(Listening(7899, false));
             Assert.True(iForm.IsDisposed);
+        }
+
+        [Fact]
+        public void DoubleClickingTheTrayIconShowsTheFormWithoutStartingTheEngineAgain()
+        {
+            StartForm("[DBConfig]\nPort=7912\n");
+            int liEngine = Field<Process>("lp").Id;
+
+            Click("notifyIcon1", "OnDoubleClick");
+
+            Assert.True(iForm.Visible);
+            Assert.Equal(FormWindowState.Normal, iForm.WindowState);
+            Assert.False(Field<NotifyIcon>("notifyIcon1").Visible);
+            Assert.Equal(liEngine, Field<Process>("lp").Id);
+            Assert.True(Listening(7912, true));
+            AssertRunning(true);
         }
 
         public void Dispose()
