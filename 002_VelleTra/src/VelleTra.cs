@@ -393,7 +393,7 @@ namespace VelleTra
                 vsDecrypt = "";
                 while (!reader.EndOfStream)
                 {
-                    vsDecrypt = vsDecrypt + reader.ReadLine();
+                    vsDecrypt = vsDecrypt + reader.ReadToEnd();
                 }
                 vsCheckPoint = "解析50";
 
@@ -502,7 +502,7 @@ namespace VelleTra
                 string vsRet = "";
                 string vsConnect = "";
                 //创建数据适配器
-                string vsSQL = "select * From " + vsTableName;
+                string vsSQL = "select * From " + new SqlCommandBuilder().QuoteIdentifier(vsTableName);
                 vsConnect = GetConnectString(vsServerName, vsDbName);
 
                 System.Data.SqlClient.SqlDataAdapter sdaTest = new System.Data.SqlClient.SqlDataAdapter(vsSQL, vsConnect);
@@ -562,7 +562,7 @@ namespace VelleTra
                 string vsRet = "";
                 string vsConnect = "" ;
                 //创建数据适配器
-                string vsSQL = "select * From " + vsTableName;
+                string vsSQL = "select * From " + new SqlCommandBuilder().QuoteIdentifier(vsTableName);
                 vsConnect = GetConnectString(vsServerName, vsDbName);
                 System.Data.SqlClient.SqlDataAdapter sdaTest = new System.Data.SqlClient.SqlDataAdapter(vsSQL, vsConnect);
                 vsRet = GenDataAdapter(vsSQL, ref sdaTest);
@@ -598,7 +598,7 @@ namespace VelleTra
                 dtInput.Merge(ds.Tables[0]);
                 ds.Dispose();
                 vsCheckPoint = "A060";
-                dtInput.WriteXml(@"d:\abc.xml");
+                dtInput.WriteXml(Path.Combine(Path.GetTempPath(), "abc.xml"));
                 dtHis.Merge(dtInput);
                 ds.Dispose();
 

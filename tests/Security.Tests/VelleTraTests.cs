@@ -99,6 +99,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void XmlToTableQuotesTheTableNameInItsStatement()
+        {
+            VelleTra.VelleTra lvt = new VelleTra.VelleTra();
+
+            // 这里不支持命名管道（np:），连接立即失败，返回串带出生成的语句
+            Assert.EndsWith(";语句:select * From [药品 目录]", lvt.XmlToTable("导入", "np:localhost", "Drug", false, "", "药品 目录"));
+            Assert.EndsWith(";语句:select * From [药品 目录]", lvt.XmlToTable_old("导入", "np:localhost", "Drug", false, "", "药品 目录"));
+        }
+
+        [Fact]
         public void PraseRegInfoAndPraseLogInfoFillTheTypedColumns()
         {
             DogClient ldc = new DogClient();
