@@ -412,12 +412,11 @@ namespace DBControl
             sw.Close();
             is_Dir = is_CurPath + "\\";
             is_Dir = is_Dir.Replace("\\\\", "\\");
-            // ShellExecute returns without waiting for regedit; "/s" suppresses its prompts. The
-            // path here is unescaped because it goes on a command line, not into .reg text.
-            ShellExecute((System.IntPtr)0, new StringBuilder("open"), new StringBuilder("regedit.exe"), new StringBuilder("/s \"" + is_Dir + is_Path + "\""), new StringBuilder(""), 1);
-            // Gives regedit time to read the file before it is deleted. This blocks the UI thread
-            // for one second.
-            Thread.Sleep(1000);
+            // Process.Start opens regedit through the shell, as ShellExecute does, so an elevation
+            // prompt can show; "/s" suppresses regedit's prompts. The path here is unescaped because
+            // it goes on a command line, not into .reg text. WaitForExit keeps the file until regedit
+            // has read it, and blocks the UI thread meanwhile.
+            Process.Start("regedit.exe", "/s \"" + is_Dir + is_Path + "\"").WaitForExit();
             File.Delete(is_Path);
         }
 
@@ -578,8 +577,9 @@ namespace DBControl
 
         private void frmDBAdmin_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Unless an exit path has set ib_Close, closing minimizes to the tray instead.
-            if (!ib_Close)
+            // Unless an exit path has set ib_Close, closing by the user minimizes to the tray
+            // instead. Other closes, such as Windows shutting down or logging off, go on.
+            if (!ib_Close && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 this.WindowState = FormWindowState.Minimized;

@@ -20,7 +20,10 @@ namespace Security.Tests
         private readonly string isOldDirectory = Environment.CurrentDirectory;
         private frmDBAdmin iForm;
 
-        private void StartForm(string vsConfig)
+        /// <summary>
+        /// vbSlowRegedit：实例目录中的 regedit.exe 先等 2 秒再导入，如等待提权确认时
+        /// </summary>
+        private void StartForm(string vsConfig, bool vbSlowRegedit = false)
         {
             string lsBase = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Path.Combine(isInstance, "binn"));
@@ -28,7 +31,13 @@ namespace Security.Tests
             Process.Start("ln", "-s binn '" + isInstance + "/binn\\'").WaitForExit();
             if (vsConfig != null)
                 File.WriteAllText(Path.Combine(isInstance, "DBConfig.ini"), vsConfig);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(lsBase, "regedit") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            if (vbSlowRegedit)
+            {
+                File.WriteAllText(Path.Combine(isInstance, "regedit.exe"), "#!/bin/sh\nsleep 2\nexec mono '" + Path.Combine(lsBase, "regedit.exe") + "' \"$@\"\n");
+                Process.Start("chmod", "+x '" + isInstance + "/regedit.exe'").WaitForExit();
+            }
+            else
+                File.Copy(Path.Combine(lsBase, "regedit.exe"), Path.Combine(isInstance, "regedit.exe"));
             Environment.SetEnvironmentVariable("ComputerName", Environment.MachineName);
             Environment.CurrentDirectory = isInstance;
             iForm = new frmDBAdminLoadOnce();
@@ -101,6 +110,32 @@ namespace Security.Tests
             Assert.False(Listening(7911, false));
             Assert.Null(InstanceKey());
             AssertRunning(false);
+        }
+
+        [Fact]
+        public void StartWaitsForASlowRegeditBeforeDeletingTheRegFile()
+        {
+            StartForm("[DBConfig]\nPort=7913\n", true);
+
+            using (RegistryKey lrk = InstanceKey().OpenSubKey(@"MSSQLServer\SuperSocketNetLib\Tcp"))
+                Assert.Equal("7913", lrk.GetValue("TcpPort"));
+            Assert.False(File.Exists(Path.Combine(isInstance, "RegIns.reg")));
+            Assert.True(Listening(7913, true));
+        }
+
+        [Fact]
+        public void ClosingIsCancelledForTheUserButNotForWindowsShutdown()
+        {
+            StartForm("[DBConfig]\nPort=7914\n");
+            MethodInfo lmiClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance);
+            FormClosingEventArgs leUser = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            FormClosingEventArgs leShutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+
+            lmiClosing.Invoke(iForm, new object[] { leUser });
+            lmiClosing.Invoke(iForm, new object[] { leShutdown });
+
+            Assert.True(leUser.Cancel);
+            Assert.False(leShutdown.Cancel);
         }
 
         [Fact]
