@@ -90,7 +90,7 @@ namespace DBControl
             this.btn_Start.TabIndex = 1;
             this.btn_Start.Text = "启动";
             this.btn_Start.UseVisualStyleBackColor = true;
-            this.btn_Start.Click += new System.EventHandler(this.button2_Click);
+            this.btn_Start.Click += new System.EventHandler(this.btn_Start_Click);
             // 
             // btn_Stop
             // 
@@ -101,7 +101,7 @@ namespace DBControl
             this.btn_Stop.TabIndex = 2;
             this.btn_Stop.Text = "停止";
             this.btn_Stop.UseVisualStyleBackColor = true;
-            this.btn_Stop.Click += new System.EventHandler(this.button1_Click);
+            this.btn_Stop.Click += new System.EventHandler(this.btn_Stop_Click);
             // 
             // notifyIcon1
             // 
@@ -128,7 +128,7 @@ namespace DBControl
             this.tsmi_main.Name = "tsmi_main";
             this.tsmi_main.Size = new System.Drawing.Size(152, 22);
             this.tsmi_main.Text = "打开管理器";
-            this.tsmi_main.Click += new System.EventHandler(this.toolStripMenuItem1_Click);
+            this.tsmi_main.Click += new System.EventHandler(this.tsmi_main_Click);
             // 
             // toolStripSeparator2
             // 
@@ -301,10 +301,7 @@ namespace DBControl
         }
         #endregion
 
-        /// <summary>
-        /// Handler for btn_Start.
-        /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void btn_Start_Click(object sender, EventArgs e)
         {
             Service_Start();
         }
@@ -326,7 +323,7 @@ namespace DBControl
             else is_Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server";
 
 
-            // The writer at 421 appends, so a leftover file from an earlier run would otherwise
+            // The writer below appends, so a leftover file from an earlier run would otherwise
             // get a second copy of the keys.
             if (File.Exists(is_Path)) File.Delete(is_Path);
             is_Content = "Windows Registry Editor Version 5.00";
@@ -364,8 +361,8 @@ namespace DBControl
             is_Content += "\r\n\"CSDVersion\"=\"8.00.2039\"";
             is_Content += "\r\n";
             is_Content += "\r\n[" + is_Key + "\\$instance_name\\MSSQLServer\\Parameters]";
-            // The startup paths are relative, so they resolve against the working directory set at
-            // 467. .\..\data therefore means the data folder beside binn.
+            // The startup paths are relative, so they resolve against the working directory set in
+            // Service_Start. .\..\data therefore means the data folder beside binn.
             is_Content += "\r\n\"SQLArg0\"=\"-d.//..//data//master.mdf\"";
             is_Content += "\r\n\"SQLArg1\"=\"-e.//..//log//DBLOG\"";
             is_Content += "\r\n\"SQLArg2\"=\"-l.//..//data//mastlog.ldf\"";
@@ -457,8 +454,8 @@ namespace DBControl
 
                 RegisterModify();
                 lp.StartInfo.FileName = is_CurPath + "\\binn\\sqlservr.exe";
-                // "-s" must name the same instance key written at 414. "-c" runs the server
-                // outside the Service Control Manager.
+                // "-s" must name the same instance key written by RegisterModify. "-c" runs the
+                // server outside the Service Control Manager.
                 lp.StartInfo.Arguments = " -s" + is_Ins + " -c ";
                 lp.StartInfo.WorkingDirectory = is_CurPath + "\\binn\\";
                 lp.StartInfo.CreateNoWindow = true;
@@ -476,10 +473,7 @@ namespace DBControl
             }
         }
 
-        /// <summary>
-        /// Handler for btn_Stop.
-        /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void btn_Stop_Click(object sender, EventArgs e)
         {
             Service_Stop();
         }
@@ -516,7 +510,7 @@ namespace DBControl
 
         }
 
-        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        private void tsmi_main_Click(object sender, EventArgs e)
         {
             this.Show();
             this.BringToFront();
