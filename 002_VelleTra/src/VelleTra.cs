@@ -46,7 +46,6 @@ namespace VelleTra
         public string Logon20100729(string vsHostName, string vsServerName, string vsLogInfo, string vsRegInfo, string vsRand)
         {
             string vsLogon = "";
-            string vsHostName1 = "";
             string vsHostIp = "";
             DogClient dcClient = new DogClient();
             try
@@ -62,8 +61,7 @@ namespace VelleTra
                 dsInfo.Merge(dcClient.PraseRegInfo(vsRegInfo));
                 dsInfo.LogInfo.Merge(dcClient.PraseLogInfo(vsLogInfo).LogInfo);
                 dsInfo.LogInfo[0].ServerName = vsServerName;
-                vsHostName1 = vsHostName;
-                dsInfo.LogInfo[0].ComputerName = vsHostName1;
+                dsInfo.LogInfo[0].ComputerName = vsHostName;
 
                 IPAddress[] abIpAddress = Dns.GetHostAddresses("");
                 for (int i = 0; i < abIpAddress.GetLength(0); i++)
@@ -668,9 +666,7 @@ namespace VelleTra
 
                 DataTable dtPrimaryKey = new DataTable();
                 //定义数据适配器
-                SqlDataAdapter Ad = new System.Data.SqlClient.SqlDataAdapter();
-               
-                Ad = new System.Data.SqlClient.SqlDataAdapter(vsSQL, vsConnectString);
+                SqlDataAdapter Ad = new System.Data.SqlClient.SqlDataAdapter(vsSQL, vsConnectString);
                 Ad.SelectCommand.Parameters.AddWithValue("@TableName", vsTableName);
 
                 Ad.Fill(dtPrimaryKey);

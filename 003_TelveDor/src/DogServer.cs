@@ -204,8 +204,7 @@ namespace TelveDor
                 DeleteLogInfo(vsLogSn);
                 if (LogInfoChanged != null)
                     LogInfoChanged();
-                string lsReturn = GenInfo("0", "", vsLogSn, "", "");
-                return lsReturn;
+                return GenInfo("0", "", vsLogSn, "", "");
             }
             catch (Exception ex)
             {
