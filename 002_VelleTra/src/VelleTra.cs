@@ -388,11 +388,8 @@ namespace VelleTra
                 System.IO.StreamReader reader = new StreamReader(cs);
 
                 vsCheckPoint = "解析40";
-                vsDecrypt = "";
-                while (!reader.EndOfStream)
-                {
-                    vsDecrypt = vsDecrypt + reader.ReadToEnd();
-                }
+                vsDecrypt = "";//读取出错时，出错信息不带调用方传入的值
+                vsDecrypt = reader.ReadToEnd();
                 vsCheckPoint = "解析50";
 
                 reader.Close();
